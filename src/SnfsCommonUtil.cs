@@ -321,8 +321,10 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         // This read must come before the Fstab subtree is deleted below. The
                         // settings key resolves to Fstab\<letter>: from the drive letter still
                         // stored in the vfs key, so the Nics key being preserved lives inside the
-                        // tree that gets wiped.
-                        RegistryKey nicsKey = Registry.LocalMachine.OpenSubKey(SnfsCommon.GetSnfsSettingsKey() + "\\Nics", true);
+                        // tree that gets wiped. With no drive letter stored yet there is no
+                        // previous NIC to preserve.
+                        string settingsKey = SnfsCommon.GetSnfsSettingsKey();
+                        RegistryKey nicsKey = settingsKey == string.Empty ? null : Registry.LocalMachine.OpenSubKey(settingsKey + "\\Nics", true);
                         if (nicsKey != null)
                         {
                             macAddr = nicsKey.GetSubKeyNames().FirstOrDefault();
