@@ -52,9 +52,9 @@ namespace IxmeZo.Utility.SnfsCommonUtil.Tests
             return Registry.LocalMachine.CreateSubKey(SnfsCommon.VFS_REGISTRY_LOCATION);
         }
 
-        protected static RegistryKey Fstab(string driveLetter = "V:")
+        protected static RegistryKey Fstab()
         {
-            return Registry.LocalMachine.OpenSubKey(SnfsCommon.SNFS_CLIENT_PARAMS_KEY + "\\" + driveLetter);
+            return Registry.LocalMachine.OpenSubKey(SnfsCommon.SNFS_CLIENT_PARAMS_KEY + "\\V:");
         }
 
         protected static string[] FstabEntries()
