@@ -308,7 +308,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         // the file system installer wrote.
                         RegistryKey localKey =RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                         localKey = localKey.OpenSubKey(SNFS_REGISTRY_LOCATION, true);
-                        localKey.SetValue("NotifyDeskTop", 0u);// Disable desktop notifications
+                        localKey.SetValue("NotifyDeskTop", 0u, RegistryValueKind.DWord);// Disable desktop notifications
 
                         /// Create K2_Edit/K2_Client registry settings for SNFS
                         regParms = Registry.LocalMachine.OpenSubKey(SNFS_CLIENT_KEY, true);
@@ -412,9 +412,9 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                             // Nearline mode
                             regNic.SetValue("ShAttrFlushSecs", 2);
                         }
-                        // SetDlcNic locates its key through the vfs "0" value, which at this point
-                        // still holds the previous drive letter, because the vfs values are only
-                        // rewritten further down.
+                        // The vfs "0" value still holds the previous drive letter here, because the
+                        // vfs values are only rewritten further down, so SetDlcNic is given the key
+                        // of the new entry.
                         if ((SnfsType == SnfsDeviceTypeEnum.DlcClient) || (SnfsType == SnfsDeviceTypeEnum.DlcServer))
                         {
                             // Creat[e] a Nics that the DLC client will connect to: only xInch, no
@@ -425,7 +425,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                             regNic.SetValue("ProxyNumNics", 1);
                             if (macAddr != string.Empty)
                             {
-                                SetDlcNic(macAddr);
+                                SetDlcNic(macAddr, SNFS_CLIENT_PARAMS_KEY + "\\" + finalDriveLetter);
                             }
                         }
                         else
@@ -768,13 +768,13 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                     objWrite.Close();
 
                     // The temp file replaces the original only when at least one line was kept.
-                    // The final delete targets a path that Move has already vacated.
+                    // The final delete removes the temp file when it was not moved.
                     if (removeFlag == true)
                     {
                         File.Delete(fsServerFile);
                         File.Move(tempFile, fsServerFile);
-                        File.Delete(tempFile);
                     }
+                    File.Delete(tempFile);
                 }
                 else
                 {
@@ -904,11 +904,12 @@ namespace IxmeZo.Utility.SnfsCommonUtil
         }
 
         // Create a 'Nics' sub key containing the Mac addresses of the control NIC and the mission critical NIC
-        private static bool SetDlcNic(String macAddress = "")
+        // under the given settings key, or else under the one of the stored drive letter
+        private static bool SetDlcNic(String macAddress = "", string settingsKey = null)
         {
             try
             {
-                RegistryKey regSnfsSettings = Registry.LocalMachine.OpenSubKey(GetSnfsSettingsKey(), true);
+                RegistryKey regSnfsSettings = Registry.LocalMachine.OpenSubKey(settingsKey ?? GetSnfsSettingsKey(), true);
                 m_log.Write("Nic " + regSnfsSettings);
                 if (regSnfsSettings != null)
                 {

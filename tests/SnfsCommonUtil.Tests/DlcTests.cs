@@ -55,6 +55,10 @@ namespace IxmeZo.Utility.SnfsCommonUtil.Tests
 
             Assert.True(m_snfs.CreateFileSystemClientParameters(SnfsDeviceTypeEnum.DlcServer, "V", "gvfs_x"));
             Assert.Equal(new string[] { "02fc00000099" }, Fstab().OpenSubKey("Nics").GetSubKeyNames());
+
+            // On another drive letter the MAC moves to the new entry.
+            Assert.True(m_snfs.SetDlcClient("W:"));
+            Assert.Equal(new string[] { "02fc00000099" }, Registry.LocalMachine.OpenSubKey(SnfsCommon.SNFS_CLIENT_PARAMS_KEY + "\\W:\\Nics").GetSubKeyNames());
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil.Tests
             WriteNameServers("srv1");
             Assert.True(m_snfs.RemoveFSServer("srv1"));
             Assert.Equal(new string[] { "srv1" }, ReadNameServers());
+            Assert.False(File.Exists(Path.Combine(m_installDir, "config/temp.txt")));
         }
 
         [Fact]
