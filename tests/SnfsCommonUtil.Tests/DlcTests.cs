@@ -4,7 +4,7 @@ using Xunit;
 
 namespace IxmeZo.Utility.SnfsCommonUtil.Tests
 {
-    // Jobs 1 and 7 to 10: the DLC role, and setting up and clearing the DLC client and server.
+    // The DLC role, and setting up and clearing the DLC client and server.
     public class DlcTests : SnfsFixture
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace IxmeZo.Utility.SnfsCommonUtil.Tests
 {
-    // Jobs 11 to 16: the name servers file.
+    // The name servers file.
     public class NameServersTests : SnfsFixture
     {
         [Fact]

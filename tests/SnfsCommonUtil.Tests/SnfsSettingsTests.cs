@@ -5,8 +5,8 @@ using Xunit;
 
 namespace IxmeZo.Utility.SnfsCommonUtil.Tests
 {
-    // Jobs 2 to 6: the stored settings, the generated names, the install, the free drive
-    // letters and the file system client parameters.
+    // The stored settings, the generated names, the install, the free drive letters and the
+    // file system client parameters.
     public class SnfsSettingsTests : SnfsFixture
     {
         [Fact]
