@@ -59,9 +59,9 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                 RegistryKey vfsKey = Registry.LocalMachine.OpenSubKey(VFS_REGISTRY_LOCATION, true);
                 if (vfsKey != null)
                 {
-                    // The default is 0, so a missing value reads as not DLC. A non-DWORD value
-                    // makes the cast throw, and the catch turns that into false.
-                    return (int)vfsKey.GetValue(DLC_KEY, 0) == DLC_SERVER;
+                    // The default is DLC_NOTDLC, so a missing value reads as not DLC. A non-DWORD
+                    // value makes the cast throw, and the catch turns that into false.
+                    return (int)vfsKey.GetValue(DLC_KEY, DLC_NOTDLC) == DLC_SERVER;
                 }
             }
             catch { }
@@ -78,7 +78,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                 if (vfsKey != null)
                 {
                     // Same rule as IsDlcServer. Only the stored value 1 counts as a client.
-                    return (int)vfsKey.GetValue(DLC_KEY, 0) == DLC_CLIENT;
+                    return (int)vfsKey.GetValue(DLC_KEY, DLC_NOTDLC) == DLC_CLIENT;
                 }
             }
             catch { }
@@ -347,7 +347,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         if (SnfsType == SnfsDeviceTypeEnum.DlcClient)
                             dlcServerState = 0x80000000; // bit 31
                         else if (SnfsType == SnfsDeviceTypeEnum.DlcServer)
-                            dlcClientState = (uint)1;  // bit 0
+                            dlcClientState = 1;  // bit 0
 
                         regNic = regFstab.CreateSubKey(finalDriveLetter);
                         regNic.SetValue("AioThreads", 32);
