@@ -703,10 +703,8 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         // before File.CreateText truncates it.
                         GetFSServers(ref fsServers);
                         StreamWriter fsServersFile = File.CreateText(fsServerFile);
-                        string sFsServer = "";
-                        foreach (Object filesystem in fsServers)
+                        foreach (string sFsServer in fsServers)
                         {
-                            sFsServer = (String)filesystem;
                             if (!(sFsServer.Trim().ToLower().Equals("localhost") && bLocalhostFound))
                             {
                                 fsServersFile.WriteLine(sFsServer);
@@ -750,17 +748,15 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                     string tempFile = GetSnfsInstallDir() + "\\config\\temp.txt";
                     StreamWriter objWrite = File.CreateText(tempFile);
                     bool removeFlag = false;
-                    string filesystem = "";
 
-                    foreach (Object fileObj in fsServers)
+                    foreach (string fsServer in fsServers)
                     {
-                        filesystem = (String)fileObj;
                         // The comparison is trimmed and case-insensitive, and every matching line
                         // is dropped. removeFlag is set only when some other entry is kept, so
                         // removing the only entry leaves the file unchanged.
-                        if (filesystem.Trim().ToLower() != serverName.Trim().ToLower())
+                        if (fsServer.Trim().ToLower() != serverName.Trim().ToLower())
                         {
-                            objWrite.WriteLine(filesystem);
+                            objWrite.WriteLine(fsServer);
                             removeFlag = true;
                         }
                     }
@@ -807,22 +803,20 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                     string tempFile = GetSnfsInstallDir() + "\\config\\temp.txt";
                     StreamWriter objWrite = File.CreateText(tempFile);
                     bool removeFlag = false;
-                    string filesystem = "";
 
-                    foreach (Object fileObj in fsServers)
+                    foreach (string fsServer in fsServers)
                     {
-                        filesystem = (String)fileObj;
                         // Matching is trimmed and case-insensitive, and every matching line is
                         // replaced. removeFlag becomes true for any non-empty list, so the file is
                         // always rewritten when it has entries.
-                        if (filesystem.Trim().ToLower() == oldName.Trim().ToLower())
+                        if (fsServer.Trim().ToLower() == oldName.Trim().ToLower())
                         {
                             objWrite.WriteLine(newName);
                             removeFlag = true;
                         }
                         else
                         {
-                            objWrite.WriteLine(filesystem);
+                            objWrite.WriteLine(fsServer);
                             removeFlag = true;
                         }
                     }
