@@ -299,7 +299,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                     CheckRegistryPath();
                     RegistryKey regFstab = null;
                     RegistryKey regParms = null;
-                    RegistryKey regNic = null;
+                    RegistryKey regSnfsSettings = null;
                     RegistryKey regVfs = null;
 
                     try
@@ -349,48 +349,48 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         else if (SnfsType == SnfsDeviceTypeEnum.DlcServer)
                             dlcClientState = 1;  // bit 0
 
-                        regNic = regFstab.CreateSubKey(finalDriveLetter);
-                        regNic.SetValue("AioThreads", 32);
-                        regNic.SetValue("AttrFlushSecs", 30);
-                        regNic.SetValue("BufferCacheMax", 0);
-                        regNic.SetValue("BufferCacheMin", 0);
-                        regNic.SetValue("BufCacheAutoDmaRdLen", 0x80001);
-                        regNic.SetValue("BufCacheAutoDmaWrtLen", 0x80001);
-                        regNic.SetValue("BufCacheReadAhead", 0);
-                        regNic.SetValue("BufferCacheCap", 512);
-                        regNic.SetValue("CacheBufSize", 0x80000);
-                        regNic.SetValue("CacheHighWaterMark", 0);
-                        regNic.SetValue("CacheHoldSecs", 0);
-                        regNic.SetValue("CacheLowWaterMark", 0);
-                        regNic.SetValue("CacheMax", 0);
-                        regNic.SetValue("FsDisplayName", finalFSName);
-                        regNic.SetValue("Fsname", finalFSName);
-                        regNic.SetValue("MaxNPPoolMBs", 64);
-                        regNic.SetValue("MntPoint", finalDriveLetter);
-                        regNic.SetValue("MountRetrans", 1);
-                        regNic.SetValue("MountOptions2", 0x00000000u | dlcClientState, RegistryValueKind.DWord);
-                        regNic.SetValue("NrtioTokenHold", 60);
-                        regNic.SetValue("ReTrans", 12);
-                        regNic.SetValue("SysLogLevel", 6);
-                        regNic.SetValue("Timeout", 50);
-                        regNic.SetValue("DirCacheSize", 10485760);
-                        regNic.SetValue("BufCacheIods", 0x00000000);
+                        regSnfsSettings = regFstab.CreateSubKey(finalDriveLetter);
+                        regSnfsSettings.SetValue("AioThreads", 32);
+                        regSnfsSettings.SetValue("AttrFlushSecs", 30);
+                        regSnfsSettings.SetValue("BufferCacheMax", 0);
+                        regSnfsSettings.SetValue("BufferCacheMin", 0);
+                        regSnfsSettings.SetValue("BufCacheAutoDmaRdLen", 0x80001);
+                        regSnfsSettings.SetValue("BufCacheAutoDmaWrtLen", 0x80001);
+                        regSnfsSettings.SetValue("BufCacheReadAhead", 0);
+                        regSnfsSettings.SetValue("BufferCacheCap", 512);
+                        regSnfsSettings.SetValue("CacheBufSize", 0x80000);
+                        regSnfsSettings.SetValue("CacheHighWaterMark", 0);
+                        regSnfsSettings.SetValue("CacheHoldSecs", 0);
+                        regSnfsSettings.SetValue("CacheLowWaterMark", 0);
+                        regSnfsSettings.SetValue("CacheMax", 0);
+                        regSnfsSettings.SetValue("FsDisplayName", finalFSName);
+                        regSnfsSettings.SetValue("Fsname", finalFSName);
+                        regSnfsSettings.SetValue("MaxNPPoolMBs", 64);
+                        regSnfsSettings.SetValue("MntPoint", finalDriveLetter);
+                        regSnfsSettings.SetValue("MountRetrans", 1);
+                        regSnfsSettings.SetValue("MountOptions2", 0x00000000u | dlcClientState, RegistryValueKind.DWord);
+                        regSnfsSettings.SetValue("NrtioTokenHold", 60);
+                        regSnfsSettings.SetValue("ReTrans", 12);
+                        regSnfsSettings.SetValue("SysLogLevel", 6);
+                        regSnfsSettings.SetValue("Timeout", 50);
+                        regSnfsSettings.SetValue("DirCacheSize", 10485760);
+                        regSnfsSettings.SetValue("BufCacheIods", 0x00000000);
                         // Standalone gets a fixed MountOptions value that never includes the DLC
                         // bit. Other types OR bit 31 into the version-specific value, e.g.
                         // 0x04e42080 | 0x80000000 = 0x84e42080 for a version 6 DLC client.
                         if (SnfsType == SnfsDeviceTypeEnum.K2Standalone)
-                            regNic.SetValue("MountOptions", 0x00640080, RegistryValueKind.DWord);
+                            regSnfsSettings.SetValue("MountOptions", 0x00640080, RegistryValueKind.DWord);
                         else if (snfsMajorVersion == 4)
-                            regNic.SetValue("MountOptions", 0x00646080 | (int)dlcServerState, RegistryValueKind.DWord);
+                            regSnfsSettings.SetValue("MountOptions", 0x00646080 | (int)dlcServerState, RegistryValueKind.DWord);
                         else
-                            regNic.SetValue("MountOptions", 0x04e42080 | (int)dlcServerState, RegistryValueKind.DWord);
+                            regSnfsSettings.SetValue("MountOptions", 0x04e42080 | (int)dlcServerState, RegistryValueKind.DWord);
 
                         if ((SnfsType == SnfsDeviceTypeEnum.K2Server) || (SnfsType == SnfsDeviceTypeEnum.DlcServer))
-                            regNic.SetValue("Threads", 48);
+                            regSnfsSettings.SetValue("Threads", 48);
                         else if ((SnfsType == SnfsDeviceTypeEnum.K2SanClient) || (SnfsType == SnfsDeviceTypeEnum.StratusIOAppliance) || (SnfsType == SnfsDeviceTypeEnum.GVIOSharedStorageClient) || (SnfsType == SnfsDeviceTypeEnum.DlcClient))
-                            regNic.SetValue("Threads", 24);
+                            regSnfsSettings.SetValue("Threads", 24);
                         else
-                            regNic.SetValue("Threads", 12);
+                            regSnfsSettings.SetValue("Threads", 12);
 
                         RegistryKey fmfKey = Registry.LocalMachine.OpenSubKey(SNFS_MODE_KEY, true);
                         // A missing FlushMode counts as 0, giving 5 seconds. Values other than 0
@@ -405,12 +405,12 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         if (flushMode == 0)
                         {
                             // Write mode
-                            regNic.SetValue("ShAttrFlushSecs", 5);
+                            regSnfsSettings.SetValue("ShAttrFlushSecs", 5);
                         }
                         else if (flushMode == 1)
                         {
                             // Nearline mode
-                            regNic.SetValue("ShAttrFlushSecs", 2);
+                            regSnfsSettings.SetValue("ShAttrFlushSecs", 2);
                         }
                         // The vfs "0" value still holds the previous drive letter here, because the
                         // vfs values are only rewritten further down, so SetDlcNic is given the key
@@ -419,23 +419,23 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         {
                             // Creat[e] a Nics that the DLC client will connect to: only xInch, no
                             // missionCritical.
-                            regNic.CreateSubKey("Nics");
+                            regSnfsSettings.CreateSubKey("Nics");
                             // DLC types always get exactly one proxy NIC. The MAC subkey is added
                             // only when one was found under the old settings.
-                            regNic.SetValue("ProxyNumNics", 1);
+                            regSnfsSettings.SetValue("ProxyNumNics", 1);
                             if (macAddr != string.Empty)
                             {
                                 SetDlcNic(macAddr, SNFS_CLIENT_PARAMS_KEY + "\\" + finalDriveLetter);
                             }
                         }
                         else
-                            regNic.SetValue("ProxyNumNics", 0);
+                            regSnfsSettings.SetValue("ProxyNumNics", 0);
 
-                        regNic.SetValue("ProxyPath", 0);
-                        regNic.SetValue("RescanTimeout", 0);
+                        regSnfsSettings.SetValue("ProxyPath", 0);
+                        regSnfsSettings.SetValue("RescanTimeout", 0);
 
                         // This subkey is created for every device type, DLC or not.
-                        RegistryKey subParam = regNic.CreateSubKey("ProxyGlobal");
+                        RegistryKey subParam = regSnfsSettings.CreateSubKey("ProxyGlobal");
                         subParam.SetValue("WindowSize", 0x40);
                         subParam.SetValue("Ndmons", 0x08);
                         subParam.SetValue("Sbufsize", 0x200);
@@ -470,8 +470,8 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                     }
                     finally
                     {
-                        if (regNic != null)
-                            regNic.Close();
+                        if (regSnfsSettings != null)
+                            regSnfsSettings.Close();
                         if (regFstab != null)
                             regFstab.Close();
                         if (regParms != null)
