@@ -417,7 +417,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
                         // of the new entry.
                         if ((SnfsType == SnfsDeviceTypeEnum.DlcClient) || (SnfsType == SnfsDeviceTypeEnum.DlcServer))
                         {
-                            // Creat[e] a Nics that the DLC client will connect to: only xInch, no
+                            // Create a Nics that the DLC client will connect to: only xInch, no
                             // missionCritical.
                             regSnfsSettings.CreateSubKey("Nics");
                             // DLC types always get exactly one proxy NIC. The MAC subkey is added
@@ -884,12 +884,12 @@ namespace IxmeZo.Utility.SnfsCommonUtil
         {
             try
             {
-                string snfsParamsKey = GetDriveLetter();
-                if (snfsParamsKey != string.Empty)
+                string driveLetter = GetDriveLetter();
+                if (driveLetter != string.Empty)
                 {
                     // For example, "V" gives SNFS_CLIENT_PARAMS_KEY + "\V:", the entry
                     // CreateFileSystemClientParameters creates under Fstab.
-                    return SNFS_CLIENT_PARAMS_KEY + "\\" + snfsParamsKey + ":";
+                    return SNFS_CLIENT_PARAMS_KEY + "\\" + driveLetter + ":";
                 }
             }
             catch { }
